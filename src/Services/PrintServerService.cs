@@ -21,9 +21,17 @@ public class PrintServerService
     private readonly Action<string> _logger;
     private readonly Func<string, byte[], Task> _onImageReceived;
     private readonly HashSet<string> _knownClients = new(StringComparer.OrdinalIgnoreCase);
+    // Open Kestrel connections per remote address, guarded by the _knownClients lock.
+    private readonly Dictionary<string, int> _openConnections = new(StringComparer.OrdinalIgnoreCase);
 
     public bool IsRunning { get; private set; }
     public event Action<string>? ClientConnected;
+    public event Action<string>? ClientDisconnected;
+
+    public int ConnectedClientCount
+    {
+        get { lock (_knownClients) return _knownClients.Count; }
+    }
 
     public PrintServerService(int port, Action<string> logger, Func<string, byte[], Task> onImageReceived)
     {
@@ -49,7 +57,31 @@ public class PrintServerService
             {
                 webBuilder.UseKestrel(options =>
                 {
-                    options.Listen(IPAddress.Any, _port);
+                    options.Listen(IPAddress.Any, _port, listenOptions =>
+                        listenOptions.Use(next => async connection =>
+                        {
+                            var remoteIp = (connection.RemoteEndPoint as IPEndPoint)?.Address;
+                            if (remoteIp is null || IPAddress.IsLoopback(remoteIp))
+                            {
+                                await next(connection);
+                                return;
+                            }
+
+                            string clientIp = remoteIp.ToString();
+                            lock (_knownClients)
+                            {
+                                _openConnections[clientIp] = _openConnections.GetValueOrDefault(clientIp) + 1;
+                            }
+
+                            try
+                            {
+                                await next(connection);
+                            }
+                            finally
+                            {
+                                NotifyConnectionClosed(clientIp);
+                            }
+                        }));
                 });
                 
                 webBuilder.Configure(app =>
@@ -281,6 +313,30 @@ public class PrintServerService
         string message = $"iPad connected from {clientIp}";
         _logger($"[CLIENT] {message}");
         ClientConnected?.Invoke(message);
+    }
+
+    private void NotifyConnectionClosed(string clientIp)
+    {
+        lock (_knownClients)
+        {
+            int open = _openConnections.GetValueOrDefault(clientIp) - 1;
+            if (open > 0)
+            {
+                _openConnections[clientIp] = open;
+                return;
+            }
+
+            _openConnections.Remove(clientIp);
+            // Forgotten, so the next request from this iPad announces it again.
+            if (!_knownClients.Remove(clientIp))
+            {
+                return;
+            }
+        }
+
+        string message = $"iPad disconnected from {clientIp}";
+        _logger($"[CLIENT] {message}");
+        ClientDisconnected?.Invoke(message);
     }
 
     private static bool IsIpadRequest(HttpContext context)

@@ -73,6 +73,7 @@ namespace lornenix.Services
         public string? Printer1 { get; set; } // Strips
         public string? Printer2 { get; set; } // Grids
         public string? Printer3 { get; set; } // Standard
+        public string? Printer4 { get; set; } // Photo 6x8
         
         // Buffer settings
         public int StripBufferTimeout { get; set; } = 0; // 0 = disabled
@@ -101,6 +102,7 @@ namespace lornenix.Services
         public MarginSettings StripMargins { get; set; } = new MarginSettings();
         public MarginSettings GridMargins { get; set; } = new MarginSettings();
         public MarginSettings StandardMargins { get; set; } = new MarginSettings();
+        public MarginSettings Id68Margins { get; set; } = new MarginSettings();
         
         public string MarginUnit { get; set; } = "mm"; // mm, cm, in
     }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace lornenix
+{
+    public partial class App : Application
+    {
+    }
+}

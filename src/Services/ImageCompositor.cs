@@ -338,7 +338,8 @@ namespace lornenix.Services
             var canvas = surface.Canvas;
             canvas.Clear(SKColors.White);
             
-            // Draw with crop offset applied
+            // Draw with crop offset applied, clipped to the margin area so the overflow is cut
+            canvas.ClipRect(SKRect.Create(margins.Left, margins.Top, availableWidth, availableHeight));
             canvas.DrawBitmap(scaledBitmap, margins.Left - offsetX, margins.Top - offsetY);
             scaledBitmap.Dispose();
             

@@ -13,7 +13,7 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(ConfigHome);
+        Directory.CreateDirectory(AppFolder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
     }
 

@@ -13,7 +13,7 @@ namespace lornenix.Services;
 /// </summary>
 public class BonjourService
 {
-    public const string ServiceType = "_ixlera._tcp";
+    private const string ServiceType = "_ixlera._tcp";
 
     private readonly string _serviceName;
     private readonly int _port;

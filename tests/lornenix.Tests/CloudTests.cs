@@ -144,7 +144,7 @@ public class CloudTests : IAsyncLifetime
 
         // cloud.json's ServerUrl is how a run points the client at this machine.
         Directory.CreateDirectory(_stateFolder);
-        File.WriteAllText(Path.Combine(_stateFolder, "cloud.json"), JsonSerializer.Serialize(new CloudState { ServerUrl = $"http://127.0.0.1:{port}" }));
+        File.WriteAllText(Path.Combine(_stateFolder, "cloud.json"), $"{{\"ServerUrl\": \"http://127.0.0.1:{port}\"}}");
         _client = new CloudPrintClient(new CloudPrintOptions
         {
             StateFolder = _stateFolder,

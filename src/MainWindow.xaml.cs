@@ -327,7 +327,7 @@ namespace lornenix
             txtGridPaperSizeLabel.Text = is6x4 ? "6×4" : "6×8";
             txtGridPhotosLabel.Text = is6x4 ? "2 photos per print" : "4 photos per print";
             progressGrid.Maximum = bufferSize;
-            txtGridBufferStatus.Text = $"0 of {bufferSize}";
+            txtGridBufferStatus.Text = $"{_queueManager?.GetBufferStatus().gridCount ?? 0} of {bufferSize}";
 
             UpdateGridSlotVisibility(is6x4);
         }
@@ -1255,8 +1255,8 @@ namespace lornenix
             }
             
             Log($"Opening print settings for {printerName}...");
-            // True only when the printer dialog was confirmed. Cancelling stores nothing and
-            // leaves the status line as it was.
+            // True only when the printer dialog was confirmed and its ticket saved. Cancelling
+            // stores nothing and leaves the status line as it was.
             if (_printingService!.ConfigurePrinter(printerName, configName))
             {
                 // Saved again so the printer in the box is stored together with its new ticket.

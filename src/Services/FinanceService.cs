@@ -274,6 +274,8 @@ public class FinanceData
     private readonly object _lock = new();
     private FinanceData _data = new();
     private readonly Action<string> _logger;
+    // Set when finance.json exists but could not be loaded; the next save keeps a copy first.
+    private bool _keepUnreadableFile;
 
     public event EventHandler? Changed;
 
@@ -338,10 +340,11 @@ public class FinanceData
             catch (Exception ex)
             {
                 _logger($"[ERROR] Failed to load finance data: {ex.Message}");
+                _keepUnreadableFile = File.Exists(_financePath);
             }
 
-            // Any read or parse failure falls back to defaults. The next save then overwrites the
-            // unreadable file.
+            // Any read or parse failure falls back to defaults. The next save first copies the
+            // unreadable file aside, so its settings and history are not lost.
             _data = new FinanceData();
             _logger("[FINANCE] Using default finance data");
         }
@@ -355,6 +358,13 @@ public class FinanceData
     {
         try
         {
+            if (_keepUnreadableFile && File.Exists(_financePath))
+            {
+                // Throws while the file is still locked, so it is not overwritten either.
+                File.Copy(_financePath, $"{_financePath}.{DateTime.Now:yyyyMMdd-HHmmss}.bak");
+                _logger("[FINANCE] Unreadable finance data kept as a .bak copy");
+            }
+            _keepUnreadableFile = false;
             var json = JsonSerializer.Serialize(_data, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_financePath, json);
         }
@@ -371,8 +381,10 @@ public class FinanceData
         lock (_lock)
         {
             _data.Settings = settings;
-            if (_data.CurrentEvent is { } ev)
-                ev.Pricing = settings.Clone(); // editing costs/prices mid-event takes effect from now on
+            // A running event takes the new costs/prices only while it has no prints yet; once
+            // prints are recorded its pricing stays frozen, so they are never repriced.
+            if (_data.CurrentEvent is { TotalPrints: 0 } ev)
+                ev.Pricing = settings.Clone();
             SaveLocked();
         }
         // Raised after the lock is released so handlers never run while holding it.

@@ -161,11 +161,12 @@ namespace lornenix.Services
                 }
                 else
                 {
+                    RaiseBufferStatusChanged();
                     return;
                 }
                 
-                // Clear buffer
-                _stripBuffer.Clear();
+                // Remove the composed images; any extra ones wait for a later strip
+                _stripBuffer.RemoveRange(0, Math.Min(2, _stripBuffer.Count));
             }
 
             _logger($"[QUEUE] Composite created: {composite.Length / 1024}KB");
@@ -218,7 +219,15 @@ namespace lornenix.Services
         private async Task OnStripTimerElapsed()
         {
             _logger($"[QUEUE] ? Strip timer expired - auto-printing partial buffer");
-            await ProcessStripAsync(Array.Empty<byte>());
+            try
+            {
+                await ProcessStripAsync(Array.Empty<byte>());
+            }
+            catch (Exception ex)
+            {
+                // Runs on a timer thread with no caller to catch it
+                _logger($"[ERROR] Strip auto-print failed: {ex.Message}");
+            }
         }
 
         private int GetStripSecondsRemaining()
@@ -335,7 +344,15 @@ namespace lornenix.Services
         private async Task OnGridTimerElapsed()
         {
             _logger($"[QUEUE] ? Grid timer expired - auto-printing partial buffer");
-            await ProcessGridAsync(Array.Empty<byte>());
+            try
+            {
+                await ProcessGridAsync(Array.Empty<byte>());
+            }
+            catch (Exception ex)
+            {
+                // Runs on a timer thread with no caller to catch it
+                _logger($"[ERROR] Grid auto-print failed: {ex.Message}");
+            }
         }
 
         private int GetGridSecondsRemaining()

@@ -247,8 +247,8 @@ public class PrintQueueManager
         {
             try
             {
-                // Only the first two buffered images are composed. The Clear below empties the
-                // whole buffer, so any extra images are not kept for a later strip.
+                // Only the first two buffered images are composed. Only those are removed below,
+                // so any extra images are kept for a later strip.
                 if (_stripBuffer.Count >= 2)
                 {
                     composite = _compositor.Create2x6Composite(_stripBuffer[0], _stripBuffer[1], 
@@ -264,6 +264,7 @@ public class PrintQueueManager
                 {
                     // The buffer was emptied between the earlier check and this lock, for example
                     // by a concurrent flush or ClearBuffers, so there is nothing to compose.
+                    RaiseBufferStatusChanged(isPrinting: false, currentJob: null);
                     return null;
                 }
             }
@@ -274,7 +275,7 @@ public class PrintQueueManager
 
             // This runs after both success and a caught composition exception, so one bad image
             // cannot keep the buffer full forever.
-            _stripBuffer.Clear();
+            _stripBuffer.RemoveRange(0, Math.Min(2, _stripBuffer.Count));
         }
 
         if (composite == null)
@@ -466,7 +467,7 @@ public class PrintQueueManager
         {
             try
             {
-                // ToList hands the compositor a copy, so the Clear below cannot alter the list it
+                // ToList hands the compositor a copy, so the removal below cannot alter the list it
                 // received. Unlike strips, every buffered image is passed on, including a partial
                 // set.
                 composite = _compositor.CreateGridComposite(_gridBuffer.ToList(), 
@@ -478,8 +479,8 @@ public class PrintQueueManager
             }
             
             // The critical reset - must happen whether or not composition succeeded,
-            // otherwise the buffer stays stuck.
-            _gridBuffer.Clear();
+            // otherwise the buffer stays stuck. A photo that arrived beyond a full grid stays.
+            _gridBuffer.RemoveRange(0, Math.Min(GridBufferSize, _gridBuffer.Count));
         }
 
         if (composite == null)

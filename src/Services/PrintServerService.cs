@@ -114,7 +114,17 @@ public class PrintServerService
             })
             .Build();
 
-        await _host.StartAsync();
+        try
+        {
+            await _host.StartAsync();
+        }
+        catch
+        {
+            // A failed start (e.g. the port is in use) leaves no host behind for a later start.
+            _host.Dispose();
+            _host = null;
+            throw;
+        }
         IsRunning = true;
         _logger($"[SERVER] ? Kestrel started on port {_port}");
         _logger($"[SERVER] Listening on http://0.0.0.0:{_port}");
@@ -352,9 +362,8 @@ public class PrintServerService
             return true;
         }
 
-        // iPadOS Safari may report a desktop-like UA.
+        // iPadOS Safari may report a desktop-like UA, with no "Mobile" token.
         return userAgent.Contains("Macintosh", StringComparison.OrdinalIgnoreCase)
-            && userAgent.Contains("Mobile", StringComparison.OrdinalIgnoreCase)
             && userAgent.Contains("Safari", StringComparison.OrdinalIgnoreCase);
     }
 }

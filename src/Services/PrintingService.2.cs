@@ -217,7 +217,7 @@ public class PrintingService
     /// <summary>
     /// Save a PrintTicket to file for later use.
     /// </summary>
-    public void SavePrintTicket(PrintTicket ticket, string configName)
+    public bool SavePrintTicket(PrintTicket ticket, string configName)
     {
         try
         {
@@ -227,11 +227,13 @@ public class PrintingService
             {
                 ticket.SaveTo(stream);
                 _logger($"[PRINT] PrintTicket saved for {configName}");
+                return true;
             }
         }
         catch (Exception ex)
         {
             _logger($"[ERROR] Failed to save PrintTicket: {ex.Message}");
+            return false;
         }
     }
 
@@ -257,7 +259,7 @@ public class PrintingService
 
     /// <summary>
     /// Show print dialog to configure printer settings (DPI, etc).
-    /// Returns true and saves the PrintTicket if the user confirms, false otherwise.
+    /// Returns true once the user confirms and the PrintTicket is saved, false otherwise.
     /// </summary>
     public bool ConfigurePrinter(string printerName, string configName)
     {
@@ -275,8 +277,7 @@ public class PrintingService
                 // nothing.
                 if (printDialog.ShowDialog() == true)
                 {
-                    SavePrintTicket(printDialog.PrintTicket, configName);
-                    return true;
+                    return SavePrintTicket(printDialog.PrintTicket, configName);
                 }
                 return false;
             }

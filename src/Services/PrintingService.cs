@@ -215,7 +215,7 @@ namespace lornenix.Services
             }
         }
 
-        public void SavePrintTicket(PrintTicket ticket, string configName)
+        public bool SavePrintTicket(PrintTicket ticket, string configName)
         {
             try
             {
@@ -226,11 +226,13 @@ namespace lornenix.Services
                 {
                     ticket.SaveTo(fileStream);
                     _logger($"[PRINT] PrintTicket saved for {configName}");
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 _logger($"[ERROR] Failed to save PrintTicket: {ex.Message}");
+                return false;
             }
         }
 
@@ -478,8 +480,7 @@ namespace lornenix.Services
                     // saved ticket untouched.
                     if (printDialog.ShowDialog() == true)
                     {
-                        SavePrintTicket(printDialog.PrintTicket, configName);
-                        return true;
+                        return SavePrintTicket(printDialog.PrintTicket, configName);
                     }
 
                     return false;

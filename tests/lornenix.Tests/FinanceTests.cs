@@ -31,6 +31,10 @@ public class FinanceTests
         Assert.Equal(130m, totals.Profit);
         Assert.Equal(new[] { PrintKinds.Strip, PrintKinds.Grid }, totals.Lines.Select(l => l.Kind));
 
+        // Prices edited once prints are recorded do not reprice them.
+        finance.UpdateSettings(new FinanceSettings { PriceStrip = 99m });
+        Assert.Equal(140m, finance.ComputeCurrentTotals()!.TotalRevenue);
+
         var ended = finance.EndEvent()!;
         Assert.False(finance.HasActiveEvent);
         Assert.Equal("Wedding", Assert.Single(new FinanceManager(_ => { }).History).Name);
@@ -38,7 +42,7 @@ public class FinanceTests
         Assert.False(finance.DeleteHistoryEvent("unknown"));
         Assert.True(finance.DeleteHistoryEvent(ended.Id));
         Assert.Empty(finance.History);
-        Assert.Equal(7, changes);
+        Assert.Equal(8, changes);
     }
 
     [Fact]
@@ -53,6 +57,21 @@ public class FinanceTests
         Assert.NotEmpty(finance.History);
         finance.ClearHistory();
         Assert.Empty(finance.History);
+    }
+
+    [Fact]
+    public void UnreadableFinanceFile_IsKeptBeforeTheNextSave()
+    {
+        var path = Path.Combine(TestEnvironment.AppFolder, "finance.json");
+        File.WriteAllText(path, "{ \"History\": [ {");
+        var finance = new FinanceManager(_ => { });
+        Assert.False(finance.HasActiveEvent);
+
+        finance.StartEvent("After the damage");
+        var kept = Directory.GetFiles(TestEnvironment.AppFolder, "finance.json.*.bak");
+        Assert.Equal("{ \"History\": [ {", File.ReadAllText(Assert.Single(kept)));
+        File.Delete(kept[0]);
+        Assert.Equal("After the damage", new FinanceManager(_ => { }).CurrentEvent!.Name);
     }
 
     [Theory]

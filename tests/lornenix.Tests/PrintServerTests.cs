@@ -85,6 +85,14 @@ public class PrintServerTests
             ipad.Dispose();
             Assert.Equal($"iPad disconnected from {lanAddress}", await TestPhotos.Within(disconnected.Task));
             Assert.Equal(0, server.ConnectedClientCount);
+
+            // iPadOS Safari asking for the desktop site
+            connected = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var desktopSafari = new HttpClient { BaseAddress = new Uri($"http://{lanAddress}:{port}") };
+            desktopSafari.DefaultRequestHeaders.UserAgent.ParseAdd(
+                "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/17.0 Safari/605.1.15");
+            await desktopSafari.GetStringAsync("/");
+            Assert.Equal($"iPad connected from {lanAddress}", await TestPhotos.Within(connected.Task));
         }
         finally
         {

@@ -55,6 +55,16 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task Strip_KeepsPhotosBeyondThePairForTheNextStrip()
+    {
+        _queue.StripBufferSize = 3;
+        await _queue.ProcessImageAsync("strip_2x6", _photo);
+        await _queue.ProcessImageAsync("strip_2x6", _photo);
+        Assert.Equal("No printer set for Photo Strips (2x6)", await _queue.ProcessImageAsync("strip_2x6", _photo));
+        Assert.Equal((1, 0), _queue.GetBufferStatus());
+    }
+
+    [Fact]
     public async Task Strip_NativeTwoBySix_PrintsEachPhotoAtOnce()
     {
         _queue.StripNative2x6 = true;

@@ -76,14 +76,18 @@ public class QueueTests
     public async Task Strip_TimeoutComposesALonePhoto()
     {
         _queue.StripBufferTimeout = 2;
-        var printing = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _queue.BufferStatusChanged += (_, e) => { if (e.IsPrinting) printing.TrySetResult(true); };
+        bool printing = false;
+        var standby = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _queue.BufferStatusChanged += (_, e) =>
+        {
+            if (e.IsPrinting) printing = true;
+            else if (printing) standby.TrySetResult(true);
+        };
 
         Assert.Null(await _queue.ProcessImageAsync("strip_2x6", _photo));
         Assert.Equal(1, _status.Last().StripSecondsRemaining);
 
-        await TestPhotos.Within(printing.Task);
-        await Task.Delay(500);
+        await TestPhotos.Within(standby.Task);
         Assert.Equal((0, 0), _queue.GetBufferStatus());
     }
 

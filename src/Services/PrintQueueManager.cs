@@ -26,7 +26,7 @@ public class PrintQueueManager
     private readonly object _stripLock = new();
     private readonly object _gridLock = new();
 
-    // Configuration (from ApiControlWindow)
+    // Configuration (from MainWindow)
     public int StripBufferSize { get; set; } = 2; // Images needed for strip (default 2)
     public int GridBufferSize { get; set; } = 4; // Images needed for grid (default 4)
     public int GridColumns { get; set; } = 2;
@@ -46,7 +46,7 @@ public class PrintQueueManager
     public string StandardLogicId { get; set; } = "standard_6x4";
     public MarginSettings Id68Margins { get; set; } = new();
 
-    // NEW: Timer-based buffer flush settings
+    // Timer-based buffer flush settings
     public int StripBufferTimeout { get; set; } = 0; // 0 = disabled, >0 = seconds before auto-print
     /// <summary>
     /// Both timeouts are in seconds and are multiplied by 1000 for the timer's millisecond
@@ -54,13 +54,13 @@ public class PrintQueueManager
     /// </summary>
     public int GridBufferTimeout { get; set; } = 0; // 0 = disabled, >0 = seconds before auto-print
     
-    // NEW: Individual printer settings per job type
+    // Individual printer settings per job type
     public string? StripPrinter { get; set; }
     public string? GridPrinter { get; set; }
     public string? StandardPrinter { get; set; }
     public string? Id68Printer { get; set; }
 
-    // NEW: Native 2x6 strip printing - skip pairing buffer
+    // Native 2x6 strip printing - skip pairing buffer
     // For printers with native 2x6 stock
     public bool StripNative2x6 { get; set; } = false;
     
@@ -70,7 +70,7 @@ public class PrintQueueManager
     private DateTime _stripTimerStart;
     private DateTime _gridTimerStart;
 
-    // NEW: Counters for performance tracking
+    // Counters for performance tracking
     private int _stripPrintCount = 0;
     private int _gridPrintCount = 0;
     private int _standardPrintCount = 0;
@@ -88,7 +88,7 @@ public class PrintQueueManager
     }
 
     // =================================================================
-    // UPDATED: Added id_ route detection before strip/grid fallback check
+    // id_ routes are detected before the strip/grid fallback check; that
     // order prevents silent Standard pass-through when keyword not matched
     // =================================================================
     public async Task<string?> ProcessImageAsync(string logicId, byte[] imageData)
@@ -234,11 +234,11 @@ public class PrintQueueManager
             }
         }
 
-        // ? Got enough images - stop timer and compose
+        // Got enough images - stop timer and compose
         StopStripTimer();
         _logger($"[QUEUE] ?? Strip buffer ready - starting composition...");
         
-        // NEW: Switch to printing mode
+        // Switch to printing mode
         RaiseBufferStatusChanged(isPrinting: true, currentJob: "strip_2x6");
         
         // Pair the images
@@ -294,7 +294,7 @@ public class PrintQueueManager
         {
             result = await _printingService.PrintImageAsync(composite, StripPrinter, "strip_2x6");
             
-            // NEW: Track successful print
+            // Track successful print
             if (result == null)
             {
                 // Counters and PrintCompleted change only when PrintImageAsync returns null.
@@ -309,7 +309,7 @@ public class PrintQueueManager
             result = "No printer set for Photo Strips (2x6)";
         }
         
-        // NEW: Return to standby mode
+        // Return to standby mode
         RaiseBufferStatusChanged(isPrinting: false, currentJob: null);
         
         return result;
@@ -343,7 +343,7 @@ public class PrintQueueManager
         return result;
     }
 
-    // ? NEW METHOD: Start or reset the strip timer
+    // Start or reset the strip timer
     private void StartOrResetStripTimer()
     {
         // With a timeout of 0 or less, no timer is ever created. Partial buffers then print only
@@ -375,7 +375,7 @@ public class PrintQueueManager
         }
     }
     
-    // ? NEW METHOD: Stop the strip timer
+    // Stop the strip timer
     private void StopStripTimer()
     {
         lock (_stripLock)
@@ -431,7 +431,7 @@ public class PrintQueueManager
             }
             _logger($"[QUEUE] Grid buffer: {_gridBuffer.Count}/{GridBufferSize} (image size: {imageData.Length / 1024}KB)");
             
-            // ?? Start/reset timer when an image is added
+            // Start/reset timer when an image is added
             StartOrResetGridTimer();
         }
         
@@ -562,7 +562,7 @@ public class PrintQueueManager
     }
 
     // =====================================================================
-    // NEW: Photo ID classification / printing
+    // Photo ID classification / printing
     //
     // Logic IDs start with "id_" and embed the print size (e.g. id_only_6x8,
     // id_only_8x6, id_only_4x4...). These are single images printed alone on
@@ -572,7 +572,7 @@ public class PrintQueueManager
     // =====================================================================
 
     // =================================================================
-    // UPDATED: Separated ID print sizing
+    // ID print sizing
     // "6x8" / "8x6" -> Themed 6x8 with 6x8 paper (assigned to "Photo 6x8")
     // "4x4"         -> Themed 6x4 with 6x4 paper (assigned to "Standard" printer)
     // =================================================================
@@ -705,7 +705,7 @@ public class PrintQueueManager
         return (_stripBuffer.Count, _gridBuffer.Count);
     }
 
-    // NEW: Helper method to raise BufferStatusChanged event
+    // Helper method to raise BufferStatusChanged event
     private void RaiseBufferStatusChanged(bool isPrinting = false, string? currentJob = null)
     {
         // Handlers run synchronously on the calling thread, which is a timer thread when an
@@ -728,7 +728,7 @@ public class PrintQueueManager
         });
     }
 
-    // NEW: Helper method to raise PrintCompleted event
+    // Helper method to raise PrintCompleted event
     private void RaisePrintCompleted(string kind, string media)
     {
         PrintCompleted?.Invoke(this, new PrintCompletedEventArgs
@@ -738,7 +738,7 @@ public class PrintQueueManager
         });
     }
 
-    // NEW: Public method to reset print counters
+    // Public method to reset print counters
     public void ResetCounters()
     {
         // Only counters are reset; buffers and timers are unaffected.
@@ -753,7 +753,7 @@ public class PrintQueueManager
     }
 
     // =================================================================
-    // NEW: Route classification helpers
+    // Route classification helpers
     // =================================================================
     private static bool Contains(string token, string logicId)
     {

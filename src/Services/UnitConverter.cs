@@ -11,8 +11,8 @@ public static class UnitConverter
     /// <summary>
     /// This is 300 / 25.4, so 10 mm is 118.11 and becomes 118 px.
     /// </summary>
-    private const double PixelsPerMm = 11.811023622047244;
-    private const double PixelsPerCm = 118.11023622047244;
+    private const double PixelsPerMm = Dpi / MmPerInch;
+    private const double PixelsPerCm = PixelsPerMm * 10;
     private const double PixelsPerInch = Dpi;
 
     private static readonly Regex InputPattern = new(
